@@ -1,0 +1,111 @@
+using System.Collections.Generic;
+using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.FlexRayMM.MessageManager.Interfaces;
+using TorneTec.Hbc.Data;
+using TorneTec.Hbc.Data.DataSets;
+
+namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUpdateSupporter
+{
+	internal class EcuUpdateSupporter : AbstractUpdateSupporter
+	{
+        public EcuUpdateSupporter(UpdateSupporterParameterObject updateSupporterParameterObject)
+            : base(updateSupporterParameterObject)
+        { }
+
+        internal void PerformUpdate()
+        {
+            var outPort = busCfgEntities.OutPort;
+            var inPort = busCfgEntities.InPort;
+
+            var ecuOld = kMatrixEntitiesOld.ECU;
+
+            var ecuNew = kMatrixEntitiesNew.ECU;
+
+            var tempBusCfgNodeList = new HashSet<IObjectBase>();
+
+            var noEcuInNewKMatrix = new HashSet<string>();
+            var noEcuPortInNewKMatrix = new HashSet<string>();
+            var invalidEcuPortInNewKMatrix = new HashSet<string>();
+
+            // loop through all out-port-busCfgPlanes
+            foreach (var busCfg in outPort.TopNodes)
+            {
+                if (tempBusCfgNodeList.Contains(busCfg))
+                    continue;
+
+                var ecuId = outPort.Data.ECUId.GetValue(busCfg);
+
+                if (!ecuNew.ContainsEntity(ecuId))
+                {
+                    tempBusCfgNodeList.Add(busCfg);
+
+                    // if the ecu associated with this bus planes is no longer available in the K-Matrix
+                    // remove it from the current bus config/bus plane
+                    if (ecuId != null && !noEcuInNewKMatrix.Contains(ecuId))
+                    {
+                        var ecuShortName = shortNameAccKMatrixOld.GetValue(ecuOld.GetEntity(ecuId));
+                        sendMessageDelegate(MessageIDList.WrongEcu, MessagePriority.Important, this, ecuShortName);
+                        noEcuInNewKMatrix.Add(ecuId);
+                    }
+                }
+                else
+                {
+                    if (!this.UpdateSupporterParameterObject.PortUpdateSupporter.TryToFindAppropriateEcuPort(busCfg))
+                    {
+                        tempBusCfgNodeList.Add(busCfg);
+
+                        // if the ecu port associated with this bus planes is no longer available in the K-Matrix
+                        // remove it from the current bus config/bus plane
+                        if (!noEcuPortInNewKMatrix.Contains(ecuId) && !noEcuInNewKMatrix.Contains(ecuId))
+                        {
+                            var ecuShortName = shortNameAccKMatrixOld.GetValue(ecuOld.GetEntity(ecuId));
+                            sendMessageDelegate(MessageIDList.WrongEcuPort, MessagePriority.Important, this, ecuShortName);
+                            noEcuPortInNewKMatrix.Add(ecuId);
+                        }
+                    }
+                }
+            }
+
+            // loop through all in-port-busCfgPlanes
+            foreach (var busCfg in inPort.TopNodes)
+            {
+                if (tempBusCfgNodeList.Contains(busCfg))
+                    continue;
+
+                var ecuId = inPort.Data.ECUId.GetValue(busCfg);
+
+                if (!ecuNew.ContainsEntity(ecuId))
+                {
+                    tempBusCfgNodeList.Add(busCfg);
+
+                    if (ecuId != null && !noEcuInNewKMatrix.Contains(ecuId))
+                    {
+                        var ecuShortName = shortNameAccKMatrixOld.GetValue(ecuOld.GetEntity(ecuId));
+                        sendMessageDelegate(MessageIDList.WrongEcu, MessagePriority.Important, this, ecuShortName);
+                        noEcuInNewKMatrix.Add(ecuId);
+                    }
+                }
+                else
+                {
+                    var ecuPortId = inPort.Data.ECUPortId.GetValue(busCfg);
+
+                    if (!this.UpdateSupporterParameterObject.PortUpdateSupporter.TryToFindAppropriateEcuPort(busCfg))
+                    {
+                        tempBusCfgNodeList.Add(busCfg);
+
+                        // if the ecu port associated with this bus planes is no longer available in the K-Matrix
+                        // remove it from the current bus config/bus plane
+                        if (!invalidEcuPortInNewKMatrix.Contains(ecuId) && !noEcuInNewKMatrix.Contains(ecuId))
+                        {
+                            var ecuShortName = shortNameAccKMatrixOld.GetValue(ecuOld.GetEntity(ecuId));
+                            sendMessageDelegate(MessageIDList.WrongEcuInPort, MessagePriority.Important, this, ecuShortName);
+                            invalidEcuPortInNewKMatrix.Add(ecuId);
+                        }
+                    }
+                }
+            }
+            
+            UpdateSupporterParameterObject.PortUpdateSupporter.RemoveInvalidPorts(tempBusCfgNodeList);
+        }
+    }
+}
