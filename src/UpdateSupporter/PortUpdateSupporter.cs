@@ -66,7 +66,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
         /// <summary>
         ///     Fix invalid port references within task-LPDU references
         /// </summary>
-        private void FixTaskLPDUReferences(IObjectBase port)
+        internal void FixTaskLPDUReferences(IObjectBase port)
         {
             var task = busCfgEntities.CommunicationTask;
             var abstractPort = busCfgEntities.AbstractPort;

@@ -5,7 +5,6 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
     using torneTec.FlexRayMM.MessageManager.Interfaces;
     using TorneTec.Hbc.Data;
     using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
-    using torneTec.Common.Foundation.BasicDataStructureInterfaces;
 
     /// <summary>
     /// Updates channels.

@@ -7,7 +7,6 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
     using TorneTec.Hbc.Data;
     using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
-    using torneTec.Common.Foundation.BasicDataStructureInterfaces;
 
     /// <summary>
     /// Updates clusters.

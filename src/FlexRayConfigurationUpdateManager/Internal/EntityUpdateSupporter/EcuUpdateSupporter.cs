@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using TorneTec.Hbc.Data;
-using TorneTec.Hbc.Data.DataSets;
 
 namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUpdateSupporter
 {

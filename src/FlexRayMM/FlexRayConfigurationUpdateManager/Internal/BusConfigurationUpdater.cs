@@ -7,8 +7,6 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
     using torneTec.Bus.Common.BusDataAccessSupporter.Palladion;
     using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
-    using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Filter;
-    using torneTec.Common.Foundation.BasicDataStructureInterfaces;
     using torneTec.FlexRayMM.FlexRayConfigurationManager.Interfaces;
     using torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUpdateSupporter;
     using torneTec.FlexRayMM.KMatrixImporter;
