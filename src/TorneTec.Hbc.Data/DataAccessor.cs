@@ -8,7 +8,7 @@ namespace TorneTec.Hbc.Data
     {
         private readonly string name;
 
-        internal DataAccessor(string name)
+        public DataAccessor(string name)
         {
             this.name = name;
         }

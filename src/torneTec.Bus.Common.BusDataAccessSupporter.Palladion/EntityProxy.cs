@@ -15,7 +15,7 @@ namespace torneTec.Bus.Common.BusDataAccessSupporter.Palladion
     /// the elements of X; any other relation (<c>ECUFrameRef</c>, <c>RelatedHILFrameOnTheSecondChannel</c>) is a link from
     /// this element to the ones it names.
     /// </summary>
-    public class EntityProxy : DispatchProxy
+    internal class EntityProxy : DispatchProxy
     {
         private const string ParentPrefix = "IsParentOf";
         private const string ChildPrefix = "IsChildOf";
