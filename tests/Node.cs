@@ -5,12 +5,13 @@ using System.Linq;
 using System.Xml.Linq;
 using TorneTec.Hbc.Data;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
-using torneTec.FlexRayMM.FlexRayConfigurationManager;
 using torneTec.FlexRayMM.FlexRayConfigurationManager.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 
 namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Tests
 {
+    using FlexRayConfigurationManager = torneTec.FlexRayMM.FlexRayConfigurationManager.FlexRayConfigurationManager;
+
     /// <summary>
     /// A node configured from tests/data/cluster.xml that simulates every signal instance an ECU sends, as the tool
     /// sets it up, and the update of its configuration through <see cref="FlexRayConfigurationUpdateManager"/>.
