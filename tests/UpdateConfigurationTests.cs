@@ -63,7 +63,12 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Tests
         {
             var malformed = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
             File.WriteAllText(malformed, "no communication matrix");
-            foreach (var path in new[] { malformed, "data/missing.xml" })
+            var withoutFlexRay = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            var file = Node.File();
+            Node.Named(file, "PROTOCOL").Single().Value = "CAN";
+            Node.Named(file, "CLUSTER").Single().Attributes().Last().Remove();
+            file.Save(withoutFlexRay);
+            foreach (var path in new[] { malformed, withoutFlexRay, "data/missing.xml" })
             {
                 var node = new Node();
                 var before = node.Dump();
@@ -76,6 +81,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Tests
             }
 
             File.Delete(malformed);
+            File.Delete(withoutFlexRay);
         }
 
         [Fact]

@@ -29,7 +29,8 @@ namespace TorneTec.Hbc.Data
         public event Action<Access, TransactionEndEventArgs> Changed;
 
         /// <summary>
-        /// Starts a write transaction; the changes from now on are recorded in it.
+        /// Starts a write transaction; the changes from now on are recorded in it. The in-memory access has a single
+        /// writer, so the flags change nothing.
         /// </summary>
         public IAccessTransaction StartWriteTransaction(bool exclusive, bool nested = false)
         {
