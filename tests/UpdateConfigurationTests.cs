@@ -24,6 +24,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Tests
             Assert.Equal(10, node.KMatrix.Cluster.Data.GColdStartAttempts[node.KMatrix.Cluster.TopNodes.Single()]);
             Assert.Equal(10, node.BusCfg.Cluster.Data.GColdStartAttempts[node.BusCfg.Cluster.TopNodes.Single()]);
             Assert.All(node.BusCfg.Frame.TopNodes, frame => Assert.Contains(node.BusCfg.Frame.Relations.ECUFrameRef.Children(frame).Single(), node.KMatrix.Frame.TopNodes));
+            Assert.Equal(new[] { "F1_1_0_32B" }, node.Ids(node.BusCfg.Frame.Relations.RelatedHILFrameOnTheSecondChannel.Children(node.BusCfg.Frame.GetEntity("F1_1_0_32A"))));
         }
 
         [Fact]
