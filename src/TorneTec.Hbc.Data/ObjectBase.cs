@@ -144,13 +144,18 @@ namespace TorneTec.Hbc.Data
         }
 
         /// <summary>
-        /// Removes every link of this element.
+        /// Removes every link of this element in a relation, both as parent and as child; in every relation for null.
         /// </summary>
-        internal void UnlinkAll()
+        internal void UnlinkAll(string onlyRelation = null)
         {
             foreach (KeyValuePair<string, List<ObjectBase>> link in this.links.ToList())
             {
                 string relation = link.Key.Substring(0, link.Key.Length - 1);
+                if (onlyRelation != null && relation != onlyRelation)
+                {
+                    continue;
+                }
+
                 bool isParent = link.Key.EndsWith(">");
                 foreach (ObjectBase other in link.Value.ToList())
                 {

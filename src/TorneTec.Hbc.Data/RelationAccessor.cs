@@ -56,16 +56,7 @@ namespace TorneTec.Hbc.Data
 
         public void Clear(IObjectBase element)
         {
-            ObjectBase objectBase = (ObjectBase)element;
-            foreach (ObjectBase child in objectBase.Linked(this.relation + ">").ToList())
-            {
-                ObjectBase.Unlink(this.relation, objectBase, child);
-            }
-
-            foreach (ObjectBase parent in objectBase.Linked(this.relation + "<").ToList())
-            {
-                ObjectBase.Unlink(this.relation, parent, objectBase);
-            }
+            ((ObjectBase)element).UnlinkAll(this.relation);
         }
     }
 }
