@@ -15,6 +15,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Tests
             var node = new Node();
             var file = Node.File();
             Node.Named(file, "COLD-START-ATTEMPTS").Single().Value = "10";
+            Node.Named(file, "MACROTICK").Single().Value = "2";
 
             Assert.True(node.Update(file));
 
@@ -23,6 +24,8 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Tests
             Assert.True(node.Manager.IsChanged);
             Assert.Equal(10, node.KMatrix.Cluster.Data.GColdStartAttempts[node.KMatrix.Cluster.TopNodes.Single()]);
             Assert.Equal(10, node.BusCfg.Cluster.Data.GColdStartAttempts[node.BusCfg.Cluster.TopNodes.Single()]);
+            Assert.True(node.Said(MessageIDList.ClusterUpdateParameterIncompliantUncritical, "GdMacrotick"));
+            Assert.Equal(2, node.BusCfg.Cluster.Data.GdMacrotick[node.BusCfg.Cluster.TopNodes.Single()]);
             Assert.All(node.BusCfg.Frame.TopNodes, frame => Assert.Contains(node.BusCfg.Frame.Relations.ECUFrameRef.Children(frame).Single(), node.KMatrix.Frame.TopNodes));
             Assert.Equal(new[] { "F1_1_0_32B" }, node.Ids(node.BusCfg.Frame.Relations.RelatedHILFrameOnTheSecondChannel.Children(node.BusCfg.Frame.GetEntity("F1_1_0_32A"))));
         }

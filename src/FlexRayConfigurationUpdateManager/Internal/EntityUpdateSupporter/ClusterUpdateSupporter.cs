@@ -119,7 +119,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                 this.sendMessageDelegate(MessageIDList.ClusterUpdateParameterIncompliantUncritical, MessagePriority.Verbose, this, new object[] { parameterName, oldValue.ToString(), newValue.ToString() });
             }
 
-            return false;
+            return !isCriticalParameter;
         }
 
         private void CopyClusterParameters(IKMatrixCluster kMatrixClusterIfcNew, IBusCfgCluster busCfgClusterIfc, IObjectBase kMatrixCluster, IObjectBase busCfgCluster)

@@ -113,6 +113,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
             IAccessTransaction transNewKmatrixData = this.bdasNewKMatrixData.FlexRayDataModel.Access.TransactionAspect.StartWriteTransaction(true, true);
             if (!this.ImportNewComCluster(updateFileName, transUpdate, transNewKmatrixData))
             {
+                this.kMatrixDataOld.Access.TransactionAspect.Changed -= this.TransactionAspect_Changed;
                 this.sendMessageDelegate(MessageIDList.UpdateNotCompleted, MessagePriority.Critical, this, null);
                 return;
             }
@@ -217,6 +218,8 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
                 {
                     this.kMatrixDataOld.Access.TransactionAspect.EndWriteTransaction(transFallBackRevert);
                 }
+
+                this.kMatrixDataOld.Access.TransactionAspect.Changed -= this.TransactionAspect_Changed;
 
                 // working KILL OFF
                 this.bdasNewKMatrixData.FlexRayDataModel.Access.TransactionAspect.EndWriteTransaction(transNewKmatrixData);

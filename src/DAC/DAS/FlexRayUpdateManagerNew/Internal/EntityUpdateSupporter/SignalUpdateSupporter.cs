@@ -204,6 +204,8 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                 return false;
             string frameCheckSum = this.busCfgEntities.Frame.Data.ECUFrameId.GetValue(frameBC);
             IObjectBase frameKMFrame = this.kMatrixEntitiesNew.Frame.ContainsEntity(frameCheckSum) ? this.kMatrixEntitiesNew.Frame.GetEntity(frameCheckSum) : null;
+            if (frameKMFrame == null)
+                return false;
             EFrameContentType? contentType = this.kMatrixEntitiesNew.Frame.Data.FrameContentType.GetValue(frameKMFrame);
             return new EFrameContentType[] { EFrameContentType.CP_XCP_ONLY, EFrameContentType.XCP }.Contains(contentType.Value);
         }
