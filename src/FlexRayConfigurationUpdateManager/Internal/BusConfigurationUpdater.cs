@@ -199,7 +199,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
                     this.parameterAccess.SetParameter<bool?>(this.busCfgEntities.ProjectSettings.TopNodes.First(), this.busCfgEntities.ProjectSettings.Data.ArePhysicalDataTypesDeduced, true);
                 }
 
-                bool configurationIsConsistent = this.configurationManager.GetdSPACENodeConsistencyChecker().CheckConfigurationConsistency(true);
+                this.configurationManager.GetdSPACENodeConsistencyChecker().CheckConfigurationConsistency(true);
             }
             // do not allow exceptions beyond dispatcher (application will close)
             catch (Exception)
@@ -321,15 +321,15 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
             IKMatrixCluster cfgClusterNew = this.kMatrixEntitiesNew.Cluster;
             IKMatrixCluster cfgClusterOld = this.kMatrixEntitiesOld.Cluster;
 
-            IObjectBase busCfgClusterTopNode = this.busCfgEntities.Root.TopNodes.First();
-            if(!this.busCfgEntities.Root.Relations.IsParentOfBusCfgCluster.Children(busCfgClusterTopNode).Any())
+            IObjectBase busCfgRootTopNode = this.busCfgEntities.Root.TopNodes.First();
+            if(!this.busCfgEntities.Root.Relations.IsParentOfBusCfgCluster.Children(busCfgRootTopNode).Any())
             {
                 return true;
             }
 
-            IObjectBase ecuInTopNodeNew = cfgClusterBusCfg.TopNodes.First();
-            IObjectBase ecuInTopNodeOld = cfgClusterOld.TopNodes.First();
-            IObjectBase ecuInTopNodeKMatrixNew = cfgClusterNew.TopNodes.First();
+            IObjectBase clusterTopNodeBusCfg = cfgClusterBusCfg.TopNodes.First();
+            IObjectBase clusterTopNodeOld = cfgClusterOld.TopNodes.First();
+            IObjectBase clusterTopNodeNew = cfgClusterNew.TopNodes.First();
 
             this.isDualChannelProject = this.cfgSupporterExtended.IsDualChannelCluster;
             #region Cluster
@@ -338,12 +338,12 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
                 return false;
             }
 
-            if (!this.clusterUpdateSupporter.IsUpdatePossible(ecuInTopNodeKMatrixNew, ecuInTopNodeOld))
+            if (!this.clusterUpdateSupporter.IsUpdatePossible(clusterTopNodeNew, clusterTopNodeOld))
             {
                 return false;
             }
 
-            this.clusterUpdateSupporter.PerformUpdate(ecuInTopNodeKMatrixNew, ecuInTopNodeNew);
+            this.clusterUpdateSupporter.PerformUpdate(clusterTopNodeNew, clusterTopNodeBusCfg);
             #endregion
 
             #region Channel
@@ -394,11 +394,11 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
             var delPorts = new HashSet<IObjectBase>();
             var delFrames = new HashSet<string>();
             var delSignals = new HashSet<string>();
-            foreach (IObjectBase outPortTopNode in busCfgFrames.TopNodes)
+            foreach (IObjectBase frameTopNode in busCfgFrames.TopNodes)
             {
-                foreach (IObjectBase absPort in busCfgFrames.Relations.IsChildOfBusCfgAbstractPort.Children(outPortTopNode))
+                foreach (IObjectBase absPort in busCfgFrames.Relations.IsChildOfBusCfgAbstractPort.Children(frameTopNode))
                 {
-                    var ecuFrame = kMatrixFramesNew.GetEntity(busCfgFrames.Data.ECUFrameId.GetValue(outPortTopNode));
+                    var ecuFrame = kMatrixFramesNew.GetEntity(busCfgFrames.Data.ECUFrameId.GetValue(frameTopNode));
                     var ecuPort = kMatrixAbstractPortsNew.GetEntity(busCfgAbstractPorts.Data.ECUPortId.GetValue(absPort));
 
                     if (!kMatrixAbstractPortsNew.Relations.IsParentOfKMatrixFrame.Children(ecuPort).Contains(ecuFrame))
@@ -409,8 +409,8 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
                             string kmatrixFrame = this.shortNameAccKMatrixNew.GetValue(ecuFrame);
                             if (delFrames.Add(kmatrixFrame + kmatrixECU))
                             {
-                                int messageType = busCfgOutPorts.CanHandleEntity(absPort) ? (int)MessageIDList.UpdateDeleteTxFrame : (int)MessageIDList.UpdateDeleteRxFrame;
-                                this.sendMessageDelegate((MessageIDList)messageType, MessagePriority.Low, this, new object[] { kmatrixFrame, kmatrixECU });
+                                MessageIDList messageType = busCfgOutPorts.CanHandleEntity(absPort) ? MessageIDList.UpdateDeleteTxFrame : MessageIDList.UpdateDeleteRxFrame;
+                                this.sendMessageDelegate(messageType, MessagePriority.Low, this, new object[] { kmatrixFrame, kmatrixECU });
                             }
                         }
                     }
@@ -439,8 +439,8 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
                             string kmatrixSignal = this.shortNameAccKMatrixOld.GetValue(kMatrixSignal);
                             if (delSignals.Add(kmatrixSignal + kmatrixECU))
                             {
-                                int messageType = busCfgOutPorts.CanHandleEntity(absPort) ? (int)MessageIDList.UpdateDeleteTxSignal : (int)MessageIDList.UpdateDeleteRxSignal;
-                                this.sendMessageDelegate((MessageIDList)messageType, MessagePriority.Low, this, new object[] { kmatrixSignal, kmatrixECU });
+                                MessageIDList messageType = busCfgOutPorts.CanHandleEntity(absPort) ? MessageIDList.UpdateDeleteTxSignal : MessageIDList.UpdateDeleteRxSignal;
+                                this.sendMessageDelegate(messageType, MessagePriority.Low, this, new object[] { kmatrixSignal, kmatrixECU });
                             }
                         }
                     }
@@ -470,8 +470,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
                 string channelInvalidTopNode = null;
                 foreach (IObjectBase channelBusCfgTopNode in busCfgChannel.TopNodes)
                 {
-                    char? tmp = busCfgChannel.Data.FlexRayChannelName.GetValue(channelBusCfgTopNode);
-                    if (!channel.Equals(tmp.Value))
+                    if (!channel.Equals(busCfgChannel.Data.FlexRayChannelName.GetValue(channelBusCfgTopNode).Value))
                     {
                         channelInvalidTopNode = idAccBusCfg.GetValue(channelBusCfgTopNode);
                         break;
@@ -491,12 +490,11 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
 
             if (numberOfChannelTopNodesOld < numberOfChannelTopNodesNew)
             {
-                char channelA = kMatrixChannelOld.Data.FlexRayChannelName.GetValue(kMatrixChannelOld.TopNodes.First()).Value;
-                string channel = channelA.ToString(CultureInfo.InvariantCulture);
+                char oldChannelName = kMatrixChannelOld.Data.FlexRayChannelName.GetValue(kMatrixChannelOld.TopNodes.First()).Value;
+                string channel = oldChannelName.ToString(CultureInfo.InvariantCulture);
                 foreach (IObjectBase channelNewTopNode in kMatrixChannelNew.TopNodes)
                 {
-                    char? tmp = kMatrixChannelNew.Data.FlexRayChannelName.GetValue(channelNewTopNode);
-                    if (!tmp.Value.ToString(CultureInfo.InvariantCulture).Equals(channel))
+                    if (!kMatrixChannelNew.Data.FlexRayChannelName.GetValue(channelNewTopNode).Value.ToString(CultureInfo.InvariantCulture).Equals(channel))
                     {
                         IObjectBase generatedChannel = busCfgChannel.Generate(idAccKMatrixNew.GetValue(channelNewTopNode));
                         CopyChannelParameters(channelNewTopNode, generatedChannel);
