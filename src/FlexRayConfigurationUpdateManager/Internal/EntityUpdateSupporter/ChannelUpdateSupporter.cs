@@ -27,12 +27,12 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
 
             foreach (var channelInConfig in this.busCfgEntities.Channel.TopNodes)
             {
-                bool isInFile = false;;
+                bool isInFile = false;
 
-                foreach (var channelInFinal in this.kMatrixEntitiesNew.Channel.TopNodes)
+                foreach (var channelInFile in this.kMatrixEntitiesNew.Channel.TopNodes)
                 {
                     char channelNameOfConfig = this.busCfgEntities.Channel.Data.FlexRayChannelName.GetValue(channelInConfig).Value;
-                    char channelNameOfFile = this.kMatrixEntitiesNew.Channel.Data.FlexRayChannelName.GetValue(channelInFinal).Value;
+                    char channelNameOfFile = this.kMatrixEntitiesNew.Channel.Data.FlexRayChannelName.GetValue(channelInFile).Value;
 
                     if (channelNameOfConfig.Equals(channelNameOfFile))
                     {

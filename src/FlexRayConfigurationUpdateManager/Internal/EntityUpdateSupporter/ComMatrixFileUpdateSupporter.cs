@@ -33,13 +33,13 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
         private static IDictionary<string, ICollection<ICollection<string>>> GetCompatibleUpdateClasses()
         {
             var collection = new Dictionary<string, ICollection<ICollection<string>>>();
-            var v1 = new[] { "1.1.5a", "1.2.0", "1.2.0a" };
-            var v2 = new[] { "2.0.0b", "2.0.0d", "2.0.0e", "2.0.1" };
-            var v3 = new[] { "3.0.0", "3.1.0" };
-            var fibexList = new[] { v1, v2, v3 };
-            var t1 = new[] { "3.1.4", "3.2.1", "3.2.2" };
-            var t2 = new[] { "4.0.3", "4.1.1" };
-            var autosarList = new[] { t1, t2 };
+            var fibex1 = new[] { "1.1.5a", "1.2.0", "1.2.0a" };
+            var fibex2 = new[] { "2.0.0b", "2.0.0d", "2.0.0e", "2.0.1" };
+            var fibex3 = new[] { "3.0.0", "3.1.0" };
+            var fibexList = new[] { fibex1, fibex2, fibex3 };
+            var autosar3 = new[] { "3.1.4", "3.2.1", "3.2.2" };
+            var autosar4 = new[] { "4.0.3", "4.1.1" };
+            var autosarList = new[] { autosar3, autosar4 };
             collection.Add("FIBEX", fibexList);
             collection.Add("AUTOSAR", autosarList);
             return collection;
@@ -78,8 +78,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                     return true;
                 }
 
-                var compatibleClassList = compatibleComClusterClasses[fileFormat];
-                var compColString = compatibleClassList.Where(collection => collection.Contains(oldFileVersion))
+                var compColString = compatibleClasses.Where(collection => collection.Contains(oldFileVersion))
                     .SelectMany(collection => collection).Aggregate(string.Empty, (current, ver) => current + ver + " ");
                 compColString = compColString.TrimEnd(' ');
 

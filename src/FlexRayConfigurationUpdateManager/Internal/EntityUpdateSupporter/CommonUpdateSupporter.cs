@@ -51,28 +51,28 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                     "Wrong element type!" + kMatrixEntitiesNew.Element.Data.EntityTypeName.GetValue(ecuElement));
             }
 
-            var hilChannel    = 'Q';
-            var out1sRelation = hilFrame.CanHandleEntity(hilElement)
+            var hilChannel       = 'Q';
+            var outPortsRelation = hilFrame.CanHandleEntity(hilElement)
                                              ? hilFrame.Relations.IsChildOfBusCfgOutPort
                                              : hilLpdu.Relations.IsChildOfBusCfgOutPort;
-            var in1sRelation  = hilFrame.CanHandleEntity(hilElement)
+            var inPortsRelation  = hilFrame.CanHandleEntity(hilElement)
                                              ? hilFrame.Relations.IsChildOfBusCfgInPort
                                              : hilLpdu.Relations.IsChildOfBusCfgInPort;
 
-            var out1 = out1sRelation.Children(hilElement).FirstOrDefault();
-            if (out1 != null)
+            var outPort = outPortsRelation.Children(hilElement).FirstOrDefault();
+            if (outPort != null)
             {
-                IObjectBase channel1 = hilAbstractPort.Relations.IsChildOfBusCfgChannel.Children(out1).First();
+                IObjectBase channel = hilAbstractPort.Relations.IsChildOfBusCfgChannel.Children(outPort).First();
 
-                hilChannel = (char)hilChannelInfo.FlexRayChannelName.GetValue(channel1);
+                hilChannel = (char)hilChannelInfo.FlexRayChannelName.GetValue(channel);
             }
 
-            var in1 = in1sRelation.Children(hilElement).FirstOrDefault();
-            if (hilChannel.Equals('Q') && in1 != null)
+            var inPort = inPortsRelation.Children(hilElement).FirstOrDefault();
+            if (hilChannel.Equals('Q') && inPort != null)
             {
-                IObjectBase channel1 = hilAbstractPort.Relations.IsChildOfBusCfgChannel.Children(in1).First();
+                IObjectBase channel = hilAbstractPort.Relations.IsChildOfBusCfgChannel.Children(inPort).First();
 
-                hilChannel = (char)hilChannelInfo.FlexRayChannelName.GetValue(channel1);
+                hilChannel = (char)hilChannelInfo.FlexRayChannelName.GetValue(channel);
             }
 
             if (hilChannel.Equals('Q'))
@@ -83,18 +83,18 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
             // check the channels
             var channelMatch = false;
 
-            var ecuOut1sRelation = ecuFrame.CanHandleEntity(ecuElement)
+            var ecuOutPortsRelation = ecuFrame.CanHandleEntity(ecuElement)
                                              ? ecuFrame.Relations.IsChildOfKMatrixOutPort
                                              : ecuLpdu.Relations.IsChildOfKMatrixOutPort;
-            var ecuIn1sRelation  = ecuFrame.CanHandleEntity(ecuElement)
+            var ecuInPortsRelation  = ecuFrame.CanHandleEntity(ecuElement)
                                              ? ecuFrame.Relations.IsChildOfKMatrixInPort
                                              : ecuLpdu.Relations.IsChildOfKMatrixInPort;
 
-            foreach (var ecuOut1 in ecuOut1sRelation.Children(ecuElement))
+            foreach (var ecuOutPort in ecuOutPortsRelation.Children(ecuElement))
             {
-                IObjectBase channel1 = ecuAbstractPort.Relations.IsChildOfKMatrixChannel.Children(ecuOut1).First();
-                var ecuChannel1 = (char)ecuChannelInfo.FlexRayChannelName.GetValue(channel1);
-                if (hilChannel.Equals(ecuChannel1))
+                IObjectBase channel = ecuAbstractPort.Relations.IsChildOfKMatrixChannel.Children(ecuOutPort).First();
+                var ecuChannel = (char)ecuChannelInfo.FlexRayChannelName.GetValue(channel);
+                if (hilChannel.Equals(ecuChannel))
                 {
                     channelMatch = true;
                     break;
@@ -103,11 +103,11 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
 
             if (!channelMatch)
             {
-                foreach (var ecuIn1 in ecuIn1sRelation.Children(ecuElement))
+                foreach (var ecuInPort in ecuInPortsRelation.Children(ecuElement))
                 {
-                    IObjectBase channel1 = ecuAbstractPort.Relations.IsChildOfKMatrixChannel.Children(ecuIn1).First();
-                    var ecuChannel1 = (char)ecuChannelInfo.FlexRayChannelName.GetValue(channel1);
-                    if (hilChannel.Equals(ecuChannel1))
+                    IObjectBase channel = ecuAbstractPort.Relations.IsChildOfKMatrixChannel.Children(ecuInPort).First();
+                    var ecuChannel = (char)ecuChannelInfo.FlexRayChannelName.GetValue(channel);
+                    if (hilChannel.Equals(ecuChannel))
                     {
                         channelMatch = true;
                         break;

@@ -20,23 +20,23 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
 
             var ecuNew = kMatrixEntitiesNew.ECU;
 
-            var tempBusCfgNodeList = new HashSet<IObjectBase>();
+            var invalidBusCfgPorts = new HashSet<IObjectBase>();
 
             var noEcuInNewKMatrix = new HashSet<string>();
             var noEcuPortInNewKMatrix = new HashSet<string>();
             var invalidEcuPortInNewKMatrix = new HashSet<string>();
 
             // loop through all out-port-busCfgPlanes
-            foreach (var busCfg in outPort.TopNodes)
+            foreach (var busCfgPort in outPort.TopNodes)
             {
-                if (tempBusCfgNodeList.Contains(busCfg))
+                if (invalidBusCfgPorts.Contains(busCfgPort))
                     continue;
 
-                var ecuId = outPort.Data.ECUId.GetValue(busCfg);
+                var ecuId = outPort.Data.ECUId.GetValue(busCfgPort);
 
                 if (!ecuNew.ContainsEntity(ecuId))
                 {
-                    tempBusCfgNodeList.Add(busCfg);
+                    invalidBusCfgPorts.Add(busCfgPort);
 
                     // if the ecu associated with this bus planes is no longer available in the K-Matrix
                     // remove it from the current bus config/bus plane
@@ -49,9 +49,9 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                 }
                 else
                 {
-                    if (!this.UpdateSupporterParameterObject.PortUpdateSupporter.TryToFindAppropriateEcuPort(busCfg))
+                    if (!this.UpdateSupporterParameterObject.PortUpdateSupporter.TryToFindAppropriateEcuPort(busCfgPort))
                     {
-                        tempBusCfgNodeList.Add(busCfg);
+                        invalidBusCfgPorts.Add(busCfgPort);
 
                         // if the ecu port associated with this bus planes is no longer available in the K-Matrix
                         // remove it from the current bus config/bus plane
@@ -66,16 +66,16 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
             }
 
             // loop through all in-port-busCfgPlanes
-            foreach (var busCfg in inPort.TopNodes)
+            foreach (var busCfgPort in inPort.TopNodes)
             {
-                if (tempBusCfgNodeList.Contains(busCfg))
+                if (invalidBusCfgPorts.Contains(busCfgPort))
                     continue;
 
-                var ecuId = inPort.Data.ECUId.GetValue(busCfg);
+                var ecuId = inPort.Data.ECUId.GetValue(busCfgPort);
 
                 if (!ecuNew.ContainsEntity(ecuId))
                 {
-                    tempBusCfgNodeList.Add(busCfg);
+                    invalidBusCfgPorts.Add(busCfgPort);
 
                     if (ecuId != null && !noEcuInNewKMatrix.Contains(ecuId))
                     {
@@ -86,11 +86,9 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                 }
                 else
                 {
-                    var ecuPortId = inPort.Data.ECUPortId.GetValue(busCfg);
-
-                    if (!this.UpdateSupporterParameterObject.PortUpdateSupporter.TryToFindAppropriateEcuPort(busCfg))
+                    if (!this.UpdateSupporterParameterObject.PortUpdateSupporter.TryToFindAppropriateEcuPort(busCfgPort))
                     {
-                        tempBusCfgNodeList.Add(busCfg);
+                        invalidBusCfgPorts.Add(busCfgPort);
 
                         // if the ecu port associated with this bus planes is no longer available in the K-Matrix
                         // remove it from the current bus config/bus plane
@@ -104,7 +102,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                 }
             }
             
-            UpdateSupporterParameterObject.PortUpdateSupporter.RemoveInvalidPorts(tempBusCfgNodeList);
+            UpdateSupporterParameterObject.PortUpdateSupporter.RemoveInvalidPorts(invalidBusCfgPorts);
         }
     }
 }

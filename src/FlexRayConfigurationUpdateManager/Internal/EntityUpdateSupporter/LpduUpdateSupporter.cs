@@ -14,10 +14,10 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
 
         internal void PerformUpdate()
         {
-            var kmLpduNew = kMatrixEntitiesNew.Frame;
+            var kmFrameNew = kMatrixEntitiesNew.Frame;
             var busCfgLPDU = busCfgEntities.LPDU;
             var busCfgFrame = busCfgEntities.Frame;
-            var kmLpduOld = kMatrixEntitiesOld.Frame;
+            var kmFrameOld = kMatrixEntitiesOld.Frame;
             var commonUpdateSupporter = UpdateSupporterParameterObject.CommonUpdateSupporter;
             var isDualChannelCluster = configurationSupporterExtended.IsDualChannelCluster;
             var deleteList = new List<string>();
@@ -39,7 +39,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                 foreach (var curHilFrame in hilFrames)
                 {
                     var curKMFrame = busCfgFrame.Relations.ECUFrameRef.Children(curHilFrame).First();
-                    var curOldKMFramePdus = kmLpduOld.Relations.IsChildOfKMatrixLPDU.Children(curKMFrame);
+                    var curOldKMFramePdus = kmFrameOld.Relations.IsChildOfKMatrixLPDU.Children(curKMFrame);
 
                     var curHilPdus = busCfgFrame.Relations.IsChildOfBusCfgLPDU.Children(curHilFrame);
                     var numberOfPdusToMatch = curHilPdus.Count();
@@ -68,12 +68,12 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                     //In this case, the BusCfgFrame exists.
                     var neededBusCfgFrameId = busCfgFrame.Data.ECUFrameId.GetValue(curHilFrame);
                     
-                    if (!kmLpduNew.ContainsEntity(neededBusCfgFrameId))
+                    if (!kmFrameNew.ContainsEntity(neededBusCfgFrameId))
                     {
                         continue;
                     }
-                    var newCfgFrame = kmLpduNew.GetEntity(neededBusCfgFrameId);
-                    IEnumerable<IObjectBase> pdusInTheNewCluster = kmLpduNew.Relations.IsChildOfKMatrixLPDU.Children(newCfgFrame);
+                    var newKMFrame = kmFrameNew.GetEntity(neededBusCfgFrameId);
+                    IEnumerable<IObjectBase> pdusInTheNewCluster = kmFrameNew.Relations.IsChildOfKMatrixLPDU.Children(newKMFrame);
                     var hilPdusInTheClusterIds = new List<string>(curHilPdus.Count());
 
                     foreach (var curHilPdu in curHilPdus)
@@ -88,7 +88,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                         {
                             continue;
                         }
-                        var hilLpdu = commonUpdateSupporter.CreateNewHilLPDU(newCfgFrame, curPduInTheNewCluster, curHilFrame, isDualChannelCluster);
+                        var hilLpdu = commonUpdateSupporter.CreateNewHilLPDU(newKMFrame, curPduInTheNewCluster, curHilFrame, isDualChannelCluster);
                         commonUpdateSupporter.UpdatePDUtoLPDUConnections(curHilFrame, hilLpdu, false, busCfgFrame.Relations.IsChildOfBusCfgLPDU);
                         commonUpdateSupporter.SynchronizeCommonPropertiesBetweenFrameAndLpdus(curHilFrame, busCfgFrame, busCfgLPDU);
                     }

@@ -22,19 +22,19 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
             // port in the new K-Matrix does not exist
             if (!kMatrixEntitiesNew.AbstractPort.ContainsEntity(portId))
             {
-                IObjectBase tempPort = kMatrixEntitiesOld.AbstractPort.GetEntity(portId);
-                var channels = kMatrixEntitiesOld.AbstractPort.Relations.IsChildOfKMatrixChannel.Children(tempPort).Select(el => kMatrixEntitiesOld.Channel.Data.FlexRayChannelName.GetValue(el).ToString());
+                IObjectBase oldKMatrixPort = kMatrixEntitiesOld.AbstractPort.GetEntity(portId);
+                var channels = kMatrixEntitiesOld.AbstractPort.Relations.IsChildOfKMatrixChannel.Children(oldKMatrixPort).Select(el => kMatrixEntitiesOld.Channel.Data.FlexRayChannelName.GetValue(el).ToString());
 
                 // search for the port which is assigned to the signal (important for "parallel" ECU-ports, f.e. for ARINC systems)
-                IObjectBase busCfgSignalInstance = null;
+                IObjectBase kMatrixSignalInstance = null;
                 if (busCfgAbstractPort.Relations.IsParentOfBusCfgSignalInstance.Children(hilPort).Any())
                 {
                     var hilSignalInstance = busCfgAbstractPort.Relations.IsParentOfBusCfgSignalInstance.Children(hilPort).First();
                     var signalInstanceId = busCfgEntities.SignalInstance.Data.ECUSignalInstanceId.GetValue(hilSignalInstance);
 
                     // new K-Matrix does not contain this element anymore
-                    busCfgSignalInstance = kMatrixEntitiesNew.SignalInstance.TryToGetEntity(signalInstanceId);
-                    if (busCfgSignalInstance == null) return false;
+                    kMatrixSignalInstance = kMatrixEntitiesNew.SignalInstance.TryToGetEntity(signalInstanceId);
+                    if (kMatrixSignalInstance == null) return false;
                 }
 
                 var hilFrame = busCfgAbstractPort.Relations.IsParentOfBusCfgFrame.Children(hilPort).First();
@@ -57,7 +57,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                 var ecu = kMatrixEntitiesNew.ECU.TryToGetEntity(ecuId);
                 if (ecu == null) return false;
 
-                return SetNewECUPortIdIfPossible(hilPort, busCfgSignalInstance, kMatrixFrame, kMatrixLpdu, ecu, channels);
+                return SetNewECUPortIdIfPossible(hilPort, kMatrixSignalInstance, kMatrixFrame, kMatrixLpdu, ecu, channels);
             }
 
             return true;
@@ -68,14 +68,14 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
         /// </summary>
         internal void FixTaskLPDUReferences(IObjectBase port)
         {
-            var task = busCfgEntities.CommunicationTask;
+            var communicationTask = busCfgEntities.CommunicationTask;
             var abstractPort = busCfgEntities.AbstractPort;
 
-            foreach (var task1 in abstractPort.Relations.IsChildOfBusCfgCommunicationTask.Children(port))
+            foreach (var task in abstractPort.Relations.IsChildOfBusCfgCommunicationTask.Children(port))
             {
                 foreach (var cfgLpdu in abstractPort.Relations.IsParentOfBusCfgLPDU.Children(port))
                 {
-                    task.Relations.IsParentOfBusCfgLPDU.Add(cfgLpdu, task1);
+                    communicationTask.Relations.IsParentOfBusCfgLPDU.Add(cfgLpdu, task);
                 }
             }
         }

@@ -144,12 +144,12 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                     busCfgSignal.Data.PhysicalInitialValue.SetSettable(signalBC, isPhysicalDataTypeUsableKMN);
                 }
             }
-            HashSet<string> idsOfUpdatedECUs = new HashSet<string>();
+            HashSet<string> shortNamesOfDeletedSignals = new HashSet<string>();
             foreach (string signalID in signalsWithoutAssociatedKMSignal) // SWS_IUM/FlexRay/2_0_0_1: a012
             {
                 IObjectBase signalBusCfg = this.busCfgEntities.Signal.GetEntity(signalID);
                 string shortNameBusCfg = this.shortNameAccBusCfg.GetValue(signalBusCfg);
-                if (idsOfUpdatedECUs.Add(shortNameBusCfg))
+                if (shortNamesOfDeletedSignals.Add(shortNameBusCfg))
                 {
                     this.sendMessageDelegate(MessageManager.Interfaces.MessageIDList.MSG_IUM_BC_SIGNALS_DELETED, MessageManager.Interfaces.MessagePriority.Hint, this, shortNameBusCfg);
                 }
