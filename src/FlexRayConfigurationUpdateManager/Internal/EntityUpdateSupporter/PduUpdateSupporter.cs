@@ -39,73 +39,67 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
         FillDictionary(topNode, fibexId, oldKMatrixFramesMap);
       }
 
+      var newKMatrixFramesMap = new Dictionary<string, HashSet<IObjectBase>>();
+      foreach (var topNode in kMatrixFrameIfcNew.TopNodes)
       {
-        var newKMatrixFramesMap = new Dictionary<string, HashSet<IObjectBase>>();
-        foreach (var topNode in kMatrixFrameIfcNew.TopNodes)
+        var fibexId = fibexIdAccKMatrixNew.GetValue(topNode);
+        FillDictionary(topNode, fibexId, newKMatrixFramesMap);
+      }
+
+      var hilFramesMap = new Dictionary<string, HashSet<IObjectBase>>();
+      foreach (var topNode in busCfgFrameIfc.TopNodes)
+      {
+        var ecuFrame = busCfgFrameIfc.Relations.ECUFrameRef.Children(topNode).First();
+        var fibexId = fibexIdAccKMatrixOld.GetValue(ecuFrame);
+        FillDictionary(topNode, fibexId, hilFramesMap);
+      }
+
+      var reportedDisconnectedFrames = new HashSet<string>();
+      var reportedDeletedFrames = new HashSet<string>();
+      var reportedRemovedSignalInstances = new HashSet<string>();
+      var reportedRescheduledFrames = new HashSet<string>();
+      var reportedFailedRescheduledFrames = new HashSet<string>();
+      var busCfgTopFrames = busCfgFrameIfc.TopNodes.ToList();
+      foreach (var busCfgFrame in busCfgTopFrames)
+      {
+        var busCfgFrameShortName = shortNameAccBusCfg.GetValue(busCfgFrame);
+        var ecuFrame = busCfgFrameIfc.Relations.ECUFrameRef.Children(busCfgFrame).First();
+        var fibexId = fibexIdAccKMatrixOld.GetValue(ecuFrame);
+        if (!ReferencedKMatrixFrameStillExists(invalidHilPorts, busCfgFrame, fibexId, newKMatrixFramesMap,
+                                               busCfgFrameShortName, reportedDeletedFrames))
         {
-          var fibexId = fibexIdAccKMatrixNew.GetValue(topNode);
-          FillDictionary(topNode, fibexId, newKMatrixFramesMap);
+          continue;
         }
 
+        var ecuFrameId = busCfgFrameIfc.Data.ECUFrameId.GetValue(busCfgFrame);
+        if (!TryToChangeFrameSchedule(reportedDisconnectedFrames, reportedRescheduledFrames,
+                                      reportedFailedRescheduledFrames, invalidHilPorts, hilFramesMap,
+                                      busCfgFrame, isDualChannel, busCfgFrameShortName, newKMatrixFramesMap,
+                                      fibexId, oldKMatrixFramesMap, ref ecuFrameId))
         {
-          var hilFramesMap = new Dictionary<string, HashSet<IObjectBase>>();
-          foreach (var topNode in busCfgFrameIfc.TopNodes)
+          continue;
+        }
+
+        var kmf = kMatrixFrameIfcNew.GetEntity(ecuFrameId);
+        AddNewTxSignalInstancesToFrame(pendingSignalInstancesForReAssign, busCfgFrame, kmf);
+        RemoveDepricatedSignalInstancesFromFrame(reportedRemovedSignalInstances, tornetecEcuId, busCfgFrame,
+                                                 kmf, invalidHilPorts);
+        UpdateSignalInstanceReferences(isDualChannel, kmf, busCfgFrame, invalidHilPorts,
+                                       reportedSignalInstances : reportedRemovedSignalInstances);
+        if (!busCfgFrameIfc.Data.IsDeleted.GetValue(busCfgFrame) &&
+            !UpdateFrameContentType(reportedDeletedFrames, busCfgFrameShortName, invalidHilPorts, busCfgFrame,
+                                    busCfgClusterTopNode, kmf))
+        {
+          AssurePDU2LPDUConsistency(kmf, busCfgFrame, isDualChannel);
+          foreach (var topPort in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame))
           {
-            var ecuFrame = busCfgFrameIfc.Relations.ECUFrameRef.Children(topNode).First();
-            var fibexId = fibexIdAccKMatrixOld.GetValue(ecuFrame);
-            FillDictionary(topNode, fibexId, hilFramesMap);
-          }
-
-          {
-            var reportedDisconnectedFrames = new HashSet<string>();
-            var reportedDeletedFrames = new HashSet<string>();
-            var reportedRemovedSignalInstances = new HashSet<string>();
-            var reportedRescheduledFrames = new HashSet<string>();
-            var reportedFailedRescheduledFrames = new HashSet<string>();
-            var busCfgTopFrames = busCfgFrameIfc.TopNodes.ToList();
-            foreach (var busCfgFrame in busCfgTopFrames)
-            {
-              var busCfgFrameShortName = shortNameAccBusCfg.GetValue(busCfgFrame);
-              var ecuFrame = busCfgFrameIfc.Relations.ECUFrameRef.Children(busCfgFrame).First();
-              var fibexId = fibexIdAccKMatrixOld.GetValue(ecuFrame);
-              if (!ReferencedKMatrixFrameStillExists(invalidHilPorts, busCfgFrame, fibexId, newKMatrixFramesMap,
-                                                     busCfgFrameShortName, reportedDeletedFrames))
-              {
-                continue;
-              }
-
-              var ecuFrameId = busCfgFrameIfc.Data.ECUFrameId.GetValue(busCfgFrame);
-              if (!TryToChangeFrameSchedule(reportedDisconnectedFrames, reportedRescheduledFrames,
-                                            reportedFailedRescheduledFrames, invalidHilPorts, hilFramesMap,
-                                            busCfgFrame, isDualChannel, busCfgFrameShortName, newKMatrixFramesMap,
-                                            fibexId, oldKMatrixFramesMap, ref ecuFrameId))
-              {
-                continue;
-              }
-
-              var kmf = kMatrixFrameIfcNew.GetEntity(ecuFrameId);
-              AddNewTxSignalInstancesToFrame(pendingSignalInstancesForReAssign, busCfgFrame, kmf);
-              RemoveDepricatedSignalInstancesFromFrame(reportedRemovedSignalInstances, tornetecEcuId, busCfgFrame,
-                                                       kmf, invalidHilPorts);
-              UpdateSignalInstanceReferences(isDualChannel, kmf, busCfgFrame, invalidHilPorts,
-                                             reportedSignalInstances : reportedRemovedSignalInstances);
-              if (!busCfgFrameIfc.Data.IsDeleted.GetValue(busCfgFrame) &&
-                  !UpdateFrameContentType(reportedDeletedFrames, busCfgFrameShortName, invalidHilPorts, busCfgFrame,
-                                          busCfgClusterTopNode, kmf))
-              {
-                AssurePDU2LPDUConsistency(kmf, busCfgFrame, isDualChannel);
-                foreach (var topPort in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame))
-                {
-                  configurationSupporterExtended.SetPayloadLengthManipulationProperty(
-                    idAccBusCfg.GetValue(busCfgFrame), idAccBusCfg.GetValue(topPort));
-                }
-              }
-            }
-
-            UpdateSupporterParameterObject.PortUpdateSupporter.RemoveInvalidPorts(invalidHilPorts);
+            configurationSupporterExtended.SetPayloadLengthManipulationProperty(
+              idAccBusCfg.GetValue(busCfgFrame), idAccBusCfg.GetValue(topPort));
           }
         }
       }
+
+      UpdateSupporterParameterObject.PortUpdateSupporter.RemoveInvalidPorts(invalidHilPorts);
     }
 
     private bool TryToChangeFrameSchedule(HashSet<string> reportedDisconnectedFrames,
@@ -130,13 +124,10 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
       var kMatrixInPortIfcNew = kMatrixEntitiesNew.InPort;
       var kMatrixOutPortIfcNew = kMatrixEntitiesNew.OutPort;
       var kMatrixAbstractPortIfcNew = kMatrixEntitiesNew.AbstractPort;
-      var kMatrixSignalInstanceIfcNew = kMatrixEntitiesNew.SignalInstance;
       var kMatrixFrameIfcOld = kMatrixEntitiesOld.Frame;
       var kMatrixInPortIfcOld = kMatrixEntitiesOld.InPort;
       var kMatrixOutPortIfcOld = kMatrixEntitiesOld.OutPort;
       var kMatrixChannelOldIfc = kMatrixEntitiesOld.Channel;
-      var kMatrixSignalInstanceIfcOld = kMatrixEntitiesOld.SignalInstance;
-      var invalidEcuFrames = new HashSet<string>();
       var channelName = GetChannelNameOfConnectedChannel(isDualChannel, hilFrame);
       if (!commonUpdateSupporter.CorrectECUElementReference(hilFrame, ecuFrameId, isDualChannel))
       {
@@ -201,44 +192,44 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
           {
             foreach (var frameList in new[] {oldFrameKMatrices, newKMatrixFrames, busCfgFramesUsingSameRefframe})
             {
-              var wantedCollection = frameList.Equals(oldFrameKMatrices) ? kMatrixOutPortIfcOld : kMatrixOutPortIfcNew;
-              var wantedCollection2 = frameList.Equals(oldFrameKMatrices) ? kMatrixInPortIfcOld : kMatrixInPortIfcNew;
-              var wantedCollection3 = frameList.Equals(oldFrameKMatrices) ? kMatrixFrameIfcOld : kMatrixFrameIfcNew;
+              var kMatrixOutPortIfc = frameList.Equals(oldFrameKMatrices) ? kMatrixOutPortIfcOld : kMatrixOutPortIfcNew;
+              var kMatrixInPortIfc = frameList.Equals(oldFrameKMatrices) ? kMatrixInPortIfcOld : kMatrixInPortIfcNew;
+              var kMatrixFrameIfc = frameList.Equals(oldFrameKMatrices) ? kMatrixFrameIfcOld : kMatrixFrameIfcNew;
 
               var outPortIfc = frameList.Equals(busCfgFramesUsingSameRefframe)
                                  ? busCfgFrameIfc.Relations.IsChildOfBusCfgOutPort
-                                 : wantedCollection3.Relations.IsChildOfKMatrixOutPort;
+                                 : kMatrixFrameIfc.Relations.IsChildOfKMatrixOutPort;
               var inPortIfc = frameList.Equals(busCfgFramesUsingSameRefframe)
                                 ? busCfgFrameIfc.Relations.IsChildOfBusCfgInPort
-                                : wantedCollection3.Relations.IsChildOfKMatrixInPort;
+                                : kMatrixFrameIfc.Relations.IsChildOfKMatrixInPort;
               var channelIfc = frameList.Equals(oldFrameKMatrices) ? kMatrixChannelOldIfc : kMatrixChannelNewIfc;
               var channelNameAccessor = frameList.Equals(busCfgFramesUsingSameRefframe)
                                           ? busCfgChannelIfc.Data.FlexRayChannelName
                                           : channelIfc.Data.FlexRayChannelName;
               var childrenOutPortChannelRelationAccessor = frameList.Equals(busCfgFramesUsingSameRefframe)
                                             ? busCfgOutPortIfc.Relations.IsChildOfBusCfgChannel
-                                            : wantedCollection.Relations.IsChildOfKMatrixChannel;
+                                            : kMatrixOutPortIfc.Relations.IsChildOfKMatrixChannel;
               var childrenInPortChannelRelationAccessor = frameList.Equals(busCfgFramesUsingSameRefframe)
                                            ? busCfgInPortIfc.Relations.IsChildOfBusCfgChannel
-                                           : wantedCollection2.Relations.IsChildOfKMatrixChannel;
+                                           : kMatrixInPortIfc.Relations.IsChildOfKMatrixChannel;
 
               var wantedIdAccessor = frameList.Equals(oldFrameKMatrices) ? idAccKMatrixOld : idAccKMatrixNew;
               wantedIdAccessor = frameList.Equals(busCfgFramesUsingSameRefframe) ? idAccBusCfg : wantedIdAccessor;
               foreach (var refFrameInFrameCollection in frameList.ToList())
               {
-                var refFrameHadChannelAtO = true;
+                var refFrameIsNotOnChannel = true;
                 foreach (var outPort in outPortIfc.Children(refFrameInFrameCollection))
                 {
                   var channelUsedByOutport = channelNameAccessor
                   .GetValue(childrenOutPortChannelRelationAccessor.Children(outPort).First()).Value;
                   if (channelUsedByOutport.Equals(channelName))
                   {
-                    refFrameHadChannelAtO = false;
+                    refFrameIsNotOnChannel = false;
                     break;
                   }
                 }
 
-                if (refFrameHadChannelAtO)
+                if (refFrameIsNotOnChannel)
                 {
                   foreach (var inPort in inPortIfc.Children(refFrameInFrameCollection))
                   {
@@ -246,13 +237,13 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                                               .GetValue(childrenInPortChannelRelationAccessor.Children(inPort).First()).Value;
                     if (channelUsedByInport.Equals(channelName))
                     {
-                      refFrameHadChannelAtO = false;
+                      refFrameIsNotOnChannel = false;
                       break;
                     }
                   }
                 }
 
-                if (refFrameHadChannelAtO)
+                if (refFrameIsNotOnChannel)
                 {
                   RemoveElementWithId(frameList, wantedIdAccessor.GetValue(refFrameInFrameCollection));
                 }
@@ -269,8 +260,8 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
           {
             foreach (var frameList in new[] {oldFrameKMatrices, newKMatrixFrames})
             {
-              var baseCycleAccessor = frameList.Equals(oldFrameKMatrices) ? frameList.Equals(oldFrameKMatrices) ? kMatrixFrameIfcOld.Data.BaseCycle : kMatrixFrameIfcNew.Data.BaseCycle : kMatrixFrameIfcNew.Data.BaseCycle;
-              var cycleRepetitionAccessor = frameList.Equals(oldFrameKMatrices) ? frameList.Equals(oldFrameKMatrices) ? kMatrixFrameIfcOld.Data.CycleRepetition : kMatrixFrameIfcNew.Data.CycleRepetition : kMatrixFrameIfcNew.Data.CycleRepetition;
+              var baseCycleAccessor = frameList.Equals(oldFrameKMatrices) ? kMatrixFrameIfcOld.Data.BaseCycle : kMatrixFrameIfcNew.Data.BaseCycle;
+              var cycleRepetitionAccessor = frameList.Equals(oldFrameKMatrices) ? kMatrixFrameIfcOld.Data.CycleRepetition : kMatrixFrameIfcNew.Data.CycleRepetition;
               var wantedIdAccessor = frameList.Equals(oldFrameKMatrices) ? idAccKMatrixOld : idAccKMatrixNew;
               foreach (var kmatrixFrame in frameList.ToList())
               {
@@ -331,27 +322,27 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
               {
                 var firstFrameOnBusCfgSide = busCfgFrameIfc.Relations.ECUFrameRef.Children(hilFrame).First();
                 var slotPosOfConnectedFrame = kMatrixFrameIfcOld.Data.SlotId.GetValue(firstFrameOnBusCfgSide).Value;
-                var firstRefFrameToUse = kMatrixFrameIfcOld.Data.SlotId.GetValue(oldFrameKMatrices[0]).Value;
-                var secondRefFrameToUse = kMatrixFrameIfcOld.Data.SlotId.GetValue(oldFrameKMatrices[1]).Value;
+                var firstOldSlotId = kMatrixFrameIfcOld.Data.SlotId.GetValue(oldFrameKMatrices[0]).Value;
+                var secondOldSlotId = kMatrixFrameIfcOld.Data.SlotId.GetValue(oldFrameKMatrices[1]).Value;
                 bool desc;
-                if (slotPosOfConnectedFrame == firstRefFrameToUse)
+                if (slotPosOfConnectedFrame == firstOldSlotId)
                 {
-                  desc = firstRefFrameToUse < secondRefFrameToUse;
+                  desc = firstOldSlotId < secondOldSlotId;
                 }
                 else
                 {
-                  desc = firstRefFrameToUse >= secondRefFrameToUse;
+                  desc = firstOldSlotId >= secondOldSlotId;
                 }
 
-                var newFirstOption = kMatrixFrameIfcNew.Data.SlotId.GetValue(newKMatrixFrames[0]).Value;
-                var newSecondOption = kMatrixFrameIfcNew.Data.SlotId.GetValue(newKMatrixFrames[1]).Value;
+                var firstNewSlotId = kMatrixFrameIfcNew.Data.SlotId.GetValue(newKMatrixFrames[0]).Value;
+                var secondNewSlotId = kMatrixFrameIfcNew.Data.SlotId.GetValue(newKMatrixFrames[1]).Value;
                 if (desc)
                 {
-                  frameToUseInBusCfg = newFirstOption < newSecondOption ? newKMatrixFrames[0] : newKMatrixFrames[1];
+                  frameToUseInBusCfg = firstNewSlotId < secondNewSlotId ? newKMatrixFrames[0] : newKMatrixFrames[1];
                 }
                 else
                 {
-                  frameToUseInBusCfg = newFirstOption < newSecondOption ? newKMatrixFrames[1] : newKMatrixFrames[0];
+                  frameToUseInBusCfg = firstNewSlotId < secondNewSlotId ? newKMatrixFrames[1] : newKMatrixFrames[0];
                 }
               }
             }
@@ -360,18 +351,18 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
 
         if (frameToUseInBusCfg != null)
         {
-          foreach (var inport in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(hilFrame))
+          foreach (var port in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(hilFrame))
           {
-            var correspondingECU = kMatrixAbstractPortIfcNew.GetEntity(busCfgAbstractPortIfc.Data.ECUPortId.GetValue(inport));
-            if (!kMatrixAbstractPortIfcNew.Relations.IsParentOfKMatrixFrame.Children(correspondingECU)
+            var correspondingEcuPort = kMatrixAbstractPortIfcNew.GetEntity(busCfgAbstractPortIfc.Data.ECUPortId.GetValue(port));
+            if (!kMatrixAbstractPortIfcNew.Relations.IsParentOfKMatrixFrame.Children(correspondingEcuPort)
                                        .Contains(frameToUseInBusCfg))
             {
-              if (invalidHilPorts.Add(inport))
+              if (invalidHilPorts.Add(port))
               {
-                var ecuShortName = shortNameAccKMatrixNew.GetValue(kMatrixAbstractPortIfcNew.Relations.IsChildOfKMatrixECU.Children(correspondingECU).First());
+                var ecuShortName = shortNameAccKMatrixNew.GetValue(kMatrixAbstractPortIfcNew.Relations.IsChildOfKMatrixECU.Children(correspondingEcuPort).First());
                 var frameShortName = shortNameAccKMatrixNew.GetValue(frameToUseInBusCfg);
                 if (reportedDisconnectedFrames.Add(frameShortName + ecuShortName))
-                  sendMessageDelegate(busCfgOutPortIfc.CanHandleEntity(inport) ? MessageIDList.MsgU1624 : MessageIDList.MsgU1625, MessagePriority.Low, this, frameShortName,
+                  sendMessageDelegate(busCfgOutPortIfc.CanHandleEntity(port) ? MessageIDList.MsgU1624 : MessageIDList.MsgU1625, MessagePriority.Low, this, frameShortName,
                                       ecuShortName);
               }
             }
@@ -421,13 +412,13 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
           }
 
           busCfgFrameIfc.Data.ECUFrameId.SetValue(hilFrame, idAccKMatrixNew.GetValue(frameToUseInBusCfg));
-          foreach (var hlSignalInstance in busCfgFrameIfc.Relations.IsParentOfBusCfgSignalInstance.Children(hilFrame))
+          foreach (var hilSignalInstance in busCfgFrameIfc.Relations.IsParentOfBusCfgSignalInstance.Children(hilFrame))
           {
-            var refKmatrixSignalInstance = busCfgSignalInstanceIfc.Relations.ECUSignalInstanceRef.Children(hlSignalInstance).First();
-            var correspondingKmatrixSignal = TryToGetNewKMatrixSignalInstance(refKmatrixSignalInstance, frameToUseInBusCfg);
-            if (correspondingKmatrixSignal != null)
+            var refKmatrixSignalInstance = busCfgSignalInstanceIfc.Relations.ECUSignalInstanceRef.Children(hilSignalInstance).First();
+            var correspondingKmatrixSignalInstance = TryToGetNewKMatrixSignalInstance(refKmatrixSignalInstance, frameToUseInBusCfg);
+            if (correspondingKmatrixSignalInstance != null)
             {
-              var busCfgSignalInstanceId = idAccKMatrixNew.GetValue(correspondingKmatrixSignal);
+              var busCfgSignalInstanceId = idAccKMatrixNew.GetValue(correspondingKmatrixSignalInstance);
               if (isDualChannel)
               {
                 if (channelName == 'A' || channelName == 'B')
@@ -435,28 +426,28 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                   busCfgSignalInstanceId += channelName;
                 }
               }
-              busCfgSignalInstanceIfc.UpdateId(hlSignalInstance, busCfgSignalInstanceId);
-              busCfgSignalInstanceIfc.Data.ECUSignalInstanceId.SetValue(hlSignalInstance, idAccKMatrixNew.GetValue(correspondingKmatrixSignal));
+              busCfgSignalInstanceIfc.UpdateId(hilSignalInstance, busCfgSignalInstanceId);
+              busCfgSignalInstanceIfc.Data.ECUSignalInstanceId.SetValue(hilSignalInstance, idAccKMatrixNew.GetValue(correspondingKmatrixSignalInstance));
             }
           }
 
-          foreach (var inport in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(hilFrame))
+          foreach (var port in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(hilFrame))
           {
-            foreach (var hilTask in busCfgAbstractPortIfc.Relations.IsChildOfBusCfgCommunicationTask.Children(inport)
+            foreach (var hilTask in busCfgAbstractPortIfc.Relations.IsChildOfBusCfgCommunicationTask.Children(port)
                                                       .ToList())
             {
               if (!configurationConsistencyChecker.IsFrameWithTaskCompatible(idAccBusCfg.GetValue(hilFrame),
                                                                              idAccBusCfg.GetValue(hilTask),
-                                                                             idAccBusCfg.GetValue(inport), false,
+                                                                             idAccBusCfg.GetValue(port), false,
                                                                              frameToUseInBusCfg, kMatrixEntitiesNew))
               {
                 sendMessageDelegate(MessageIDList.MsgU1619, MessagePriority.Low, this, busCfgFrameShortName,
                                     shortNameAccBusCfg.GetValue(hilTask));
-                foreach (var signalInstance in busCfgAbstractPortIfc.Relations.IsParentOfBusCfgSignalInstance.Children(inport))
+                foreach (var signalInstance in busCfgAbstractPortIfc.Relations.IsParentOfBusCfgSignalInstance.Children(port))
                 {
                   configurationSupporterExtended.RemoveSignalFromTask(
                     idAccBusCfg.GetValue(hilTask), idAccBusCfg.GetValue(signalInstance),
-                    idAccBusCfg.GetValue(inport));
+                    idAccBusCfg.GetValue(port));
                 }
               }
             }
@@ -466,9 +457,9 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
         {
           if (reportedFailedRescheduledFrames.Add(busCfgFrameShortName))
             sendMessageDelegate(MessageIDList.MsgU1618, MessagePriority.Low, this, busCfgFrameShortName);
-          foreach (var inport in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(hilFrame))
+          foreach (var port in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(hilFrame))
           {
-            invalidHilPorts.Add(inport);
+            invalidHilPorts.Add(port);
           }
 
           UpdateSupporterParameterObject.PortUpdateSupporter.RemoveInvalidPorts(invalidHilPorts);
@@ -507,12 +498,12 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
             pendingSignalInstancesForReAssign.Add(kmatrixSignalInstanceIdNew, new List<string>(2));
           }
 
-          var tempSignalInPortList = busCfgFrameIfc.Relations.IsChildOfBusCfgOutPort.Children(hilFrame);
-          if (tempSignalInPortList.Any())
+          var busCfgOutPorts = busCfgFrameIfc.Relations.IsChildOfBusCfgOutPort.Children(hilFrame);
+          if (busCfgOutPorts.Any())
           {
-            var tempSignalInPortNew = busCfgOutPortIfc.Data.ECUPortId.GetValue(tempSignalInPortList.First());
-            if (!pendingSignalInstancesForReAssign[kmatrixSignalInstanceIdNew].Contains(tempSignalInPortNew))
-              pendingSignalInstancesForReAssign[kmatrixSignalInstanceIdNew].Add(tempSignalInPortNew);
+            var ecuPortId = busCfgOutPortIfc.Data.ECUPortId.GetValue(busCfgOutPorts.First());
+            if (!pendingSignalInstancesForReAssign[kmatrixSignalInstanceIdNew].Contains(ecuPortId))
+              pendingSignalInstancesForReAssign[kmatrixSignalInstanceIdNew].Add(ecuPortId);
           }
         }
         else
@@ -521,11 +512,11 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
           {
             foreach (var signalInstance in busCfgFrameIfc.Relations.IsParentOfBusCfgSignalInstance.Children(hilFrame))
             {
-              var refKmatrixInstanceIdOld =
+              var refKmatrixInstanceOld =
                 busCfgSignalInstanceIfc.Relations.ECUSignalInstanceRef.Children(signalInstance).First();
               if (
                 fibexIdNew.Equals(
-                  fibexIdAccKMatrixOld.GetValue(refKmatrixInstanceIdOld)))
+                  fibexIdAccKMatrixOld.GetValue(refKmatrixInstanceOld)))
               {
                 busCfgSignalInstanceIfc.Data.ECUSignalInstanceId.SetValue(signalInstance, kmatrixSignalInstanceIdNew);
                 break;
@@ -582,14 +573,14 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                                                                  string dSPACEECUNodeId,
                                                                  Dictionary<string, HashSet<IObjectBase>>
                                                                    obsoleteBusCfgSigInstances,
-                                                                 string busCfgSignalInstanceIdsToDelete)
+                                                                 string busCfgSignalInstanceIdToDelete)
     {
       var busCfgAbstractPortIfc = busCfgEntities.AbstractPort;
       var kMatrixSignalInstanceIfcOld = kMatrixEntitiesOld.SignalInstance;
       var busCfgSigInstanceIfc = busCfgEntities.SignalInstance;
       var busCfgFrameIfc = busCfgEntities.Frame;
       var busCfgSigInstanceToRemove =
-        busCfgSigInstanceIfc.TryToGetEntity(busCfgSignalInstanceIdsToDelete);
+        busCfgSigInstanceIfc.TryToGetEntity(busCfgSignalInstanceIdToDelete);
       if (busCfgSigInstanceToRemove == null)
         return;
 
@@ -599,12 +590,12 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
       var refKMatrixSignal =
         kMatrixSignalInstanceIfcOld.Relations.IsChildOfKMatrixSignal.Children(refKMatrixSignalInstance).First();
       var refEcuFrame = busCfgFrameIfc.Relations.ECUFrameRef.Children(busCfgFrame).First();
-      var signalIdToDelete = shortNameAccKMatrixOld.GetValue(refKMatrixSignal);
-      var oldEcuFrameId = shortNameAccKMatrixOld.GetValue(refEcuFrame);
-      if (reportedRemovedSignalInstances.Add(signalIdToDelete + oldEcuFrameId))
-        sendMessageDelegate(MessageIDList.MsgU1614, MessagePriority.Low, this, signalIdToDelete, oldEcuFrameId);
+      var signalShortName = shortNameAccKMatrixOld.GetValue(refKMatrixSignal);
+      var oldEcuFrameShortName = shortNameAccKMatrixOld.GetValue(refEcuFrame);
+      if (reportedRemovedSignalInstances.Add(signalShortName + oldEcuFrameShortName))
+        sendMessageDelegate(MessageIDList.MsgU1614, MessagePriority.Low, this, signalShortName, oldEcuFrameShortName);
       var clearedTasks = new Dictionary<string, string>();
-      foreach (var abstractPortToClean in obsoleteBusCfgSigInstances[busCfgSignalInstanceIdsToDelete])
+      foreach (var abstractPortToClean in obsoleteBusCfgSigInstances[busCfgSignalInstanceIdToDelete])
       {
         var targetRelationAccessor = busCfgAbstractPortIfc.Relations.IsParentOfKMatrixAbstractPort;
         var abstractPortId = idAccBusCfg.GetValue(abstractPortToClean);
@@ -619,16 +610,16 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
           }
         }
         var refKmatrixAbstractPort = targetRelationAccessor.Children(abstractPortToClean).First();
-        var refOldEcuId = idAccKMatrixOld.GetValue(refKmatrixAbstractPort);
+        var refOldEcuPortId = idAccKMatrixOld.GetValue(refKmatrixAbstractPort);
         if (busCfgAbstractPortIfc.Data.IsSimulated.GetValue(abstractPortToClean).Value)
         {
-          configurationSupporterExtended.RemoveSignalFromSimulation(dSPACEECUNodeId, busCfgSignalInstanceIdsToDelete,
-                                                                    refOldEcuId, false, true);
+          configurationSupporterExtended.RemoveSignalFromSimulation(dSPACEECUNodeId, busCfgSignalInstanceIdToDelete,
+                                                                    refOldEcuPortId, false, true);
         }
         else
         {
-          configurationSupporterExtended.RemoveSignalFromMonitoring(dSPACEECUNodeId, busCfgSignalInstanceIdsToDelete,
-                                                                    refOldEcuId, false, true);
+          configurationSupporterExtended.RemoveSignalFromMonitoring(dSPACEECUNodeId, busCfgSignalInstanceIdToDelete,
+                                                                    refOldEcuPortId, false, true);
         }
       }
 
@@ -670,15 +661,15 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
       var kMatrixAbstractPortIfcNew = kMatrixEntitiesNew.AbstractPort;
       foreach (var signalInstance in busCfgFrameIfc.Relations.IsParentOfBusCfgSignalInstance.Children(busCfgFrame))
       {
-        var busCfgSignalInstanceId = busCfgSignalInstanceIfc.Data.ECUSignalInstanceId.GetValue(signalInstance);
-        var kMatrixSigInstanceIdNew =
+        var kMatrixSigInstanceIdNew = busCfgSignalInstanceIfc.Data.ECUSignalInstanceId.GetValue(signalInstance);
+        var kMatrixSigInstanceIdOld =
           idAccKMatrixOld.GetValue(busCfgSignalInstanceIfc.Relations.ECUSignalInstanceRef.Children(signalInstance).
                                      First());
-        if (kMatrixSignalInstanceIfcOld.ContainsEntity(kMatrixSigInstanceIdNew) &&
-            kMatrixSignalInstanceIfcNew.ContainsEntity(busCfgSignalInstanceId))
+        if (kMatrixSignalInstanceIfcOld.ContainsEntity(kMatrixSigInstanceIdOld) &&
+            kMatrixSignalInstanceIfcNew.ContainsEntity(kMatrixSigInstanceIdNew))
         {
-          var kMatrixSigInstanceOld = kMatrixSignalInstanceIfcOld.GetEntity(kMatrixSigInstanceIdNew);
-          var kMatrixSigInstanceNew = kMatrixSignalInstanceIfcNew.GetEntity(busCfgSignalInstanceId);
+          var kMatrixSigInstanceOld = kMatrixSignalInstanceIfcOld.GetEntity(kMatrixSigInstanceIdOld);
+          var kMatrixSigInstanceNew = kMatrixSignalInstanceIfcNew.GetEntity(kMatrixSigInstanceIdNew);
           if (
             !idAccKMatrixOld.GetValue(
               kMatrixSignalInstanceIfcOld.Relations.IsChildOfKMatrixSignal.Children(kMatrixSigInstanceOld).First())
@@ -692,16 +683,14 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
               kMatrixSignalInstanceIfcNew.Relations.IsChildOfKMatrixSignal.Children(kMatrixSigInstanceNew).First());
             if (isDualChannel)
             {
-              var wanted = idAccBusCfg.GetValue(signalInstance);
-              var lastChar = wanted.LastOrDefault();
+              var lastChar = idAccBusCfg.GetValue(signalInstance).LastOrDefault();
               id = id.Insert(id.Length, lastChar.ToString());
             }
 
             IObjectBase wantedSignal;
             if (!busCfgSignal.ContainsEntity(id))
             {
-              var busCfgSignalId = id;
-              wantedSignal = busCfgSignal.Generate(busCfgSignalId);
+              wantedSignal = busCfgSignal.Generate(id);
               shortNameAccBusCfg.SetValue(wantedSignal,
                                           shortNameAccKMatrixNew.GetValue(
                                             kMatrixSignalInstanceIfcNew.Relations.IsChildOfKMatrixSignal.
@@ -717,17 +706,17 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                 wantedSignal);
               if (isDualChannel)
               {
-                var busCfgEntityName =
+                var secondChannelSignalId =
                   idAccKMatrixNew.GetValue(kMatrixSignalInstanceIfcNew.Relations.IsChildOfKMatrixSignal.Children(
                     kMatrixSigInstanceNew).First());
                 var lastChar = idAccBusCfg.GetValue(signalInstance).LastOrDefault();
-                var busCfgEntityNameSuffix = lastChar == 'B' ? "A" : "B";
-                busCfgEntityName = busCfgEntityName.Insert(busCfgEntityName.Length, busCfgEntityNameSuffix);
-                if (busCfgSignal.ContainsEntity(busCfgEntityName))
+                var secondChannelSuffix = lastChar == 'B' ? "A" : "B";
+                secondChannelSignalId = secondChannelSignalId.Insert(secondChannelSignalId.Length, secondChannelSuffix);
+                if (busCfgSignal.ContainsEntity(secondChannelSignalId))
                 {
-                  var newBusCfgEntity = busCfgSignal.GetEntity(busCfgEntityName);
-                  busCfgSignal.Relations.RelatedHILSignalOnTheSecondChannel.Add(newBusCfgEntity, wantedSignal);
-                  busCfgSignal.Relations.RelatedHILSignalOnTheSecondChannel.Add(wantedSignal, newBusCfgEntity);
+                  var secondChannelSignal = busCfgSignal.GetEntity(secondChannelSignalId);
+                  busCfgSignal.Relations.RelatedHILSignalOnTheSecondChannel.Add(secondChannelSignal, wantedSignal);
+                  busCfgSignal.Relations.RelatedHILSignalOnTheSecondChannel.Add(wantedSignal, secondChannelSignal);
                 }
               }
             }
@@ -764,11 +753,11 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                 var refKMatrixSignalName = shortNameAccKMatrixOld.GetValue(refKMatrixSignal);
                 if (reportedSignalInstances.Add(refKMatrixSignalName + ecuShortName))
                 {
-                  var messageIDList =
+                  var messageId =
                     busCfgOutPortIfc.CanHandleEntity(port)
                       ? MessageIDList.MsgU1626
                       : MessageIDList.MsgU1627;
-                  sendMessageDelegate(messageIDList, MessagePriority.Low,
+                  sendMessageDelegate(messageId, MessagePriority.Low,
                                       this, refKMatrixSignalName, ecuShortName);
                 }
               }
@@ -785,69 +774,67 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                                         IObjectBase busCfgCluster,
                                         IObjectBase kmatrixFrame)
     {
+      var busCfgClusterIfc = busCfgEntities.Cluster;
+      var busCfgAbstractPortIfc = busCfgEntities.AbstractPort;
+      var busCfgFrameIfc = busCfgEntities.Frame;
+      var kMatrixFrameIfcOld = kMatrixEntitiesOld.Frame;
+      var kMatrixFrameIfcNew = kMatrixEntitiesNew.Frame;
+      var ecuFrame = busCfgFrameIfc.Relations.ECUFrameRef.Children(busCfgFrame).First();
+      var frameContentTypeOld = kMatrixFrameIfcOld.Data.FrameContentType.GetValue(ecuFrame).Value;
+      var frameContentTypeNew = kMatrixFrameIfcNew.Data.FrameContentType.GetValue(kmatrixFrame).Value;
+      var xcpMasterNodeId = busCfgClusterIfc.Data.XCPMasterNodeId.GetValue(busCfgCluster);
+      if (!frameContentTypeOld.Equals(frameContentTypeNew))
       {
-        var busCfgClusterIfc = busCfgEntities.Cluster;
-        var busCfgAbstractPortIfc = busCfgEntities.AbstractPort;
-        var busCfgFrameIfc = busCfgEntities.Frame;
-        var kMatrixFrameIfcOld = kMatrixEntitiesOld.Frame;
-        var kMatrixFrameIfcNew = kMatrixEntitiesNew.Frame;
-        var ecuFrame = busCfgFrameIfc.Relations.ECUFrameRef.Children(busCfgFrame).First();
-        var frameContentTypeOld = kMatrixFrameIfcOld.Data.FrameContentType.GetValue(ecuFrame).Value;
-        var frameContentTypeNew = kMatrixFrameIfcNew.Data.FrameContentType.GetValue(kmatrixFrame).Value;
-        var xcpMasterNodeId = busCfgClusterIfc.Data.XCPMasterNodeId.GetValue(busCfgCluster);
-        if (!frameContentTypeOld.Equals(frameContentTypeNew))
+        if (xcpMasterNodeId == null)
         {
-          if (xcpMasterNodeId == null)
+          if (frameContentTypeNew.Equals(EFrameContentType.PureNM))
           {
-            if (frameContentTypeNew.Equals(EFrameContentType.PureNM))
+            if (reportedDeletedFrames.Add(busCfgFrameShortName))
+              sendMessageDelegate(MessageIDList.MsgU1621, MessagePriority.Low, this, busCfgFrameShortName);
+            foreach (var port in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame))
+            {
+              invalidHilPorts.Add(port);
+            }
+
+            return true;
+          }
+        }
+        else
+        {
+          if (frameContentTypeNew.Equals(EFrameContentType.PureNM) ||
+              frameContentTypeNew.Equals(EFrameContentType.PureData))
+          {
+            foreach (var port in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame))
+            {
+              busCfgAbstractPortIfc.Data.SLBlockGeneration.SetValue(port, false);
+              busCfgAbstractPortIfc.Data.SLBlockGeneration.SetSettable(port, false);
+            }
+
+            if (busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame).Any(
+              el => !busCfgAbstractPortIfc.Data.ECUId.GetValue(el).Equals(xcpMasterNodeId)))
             {
               if (reportedDeletedFrames.Add(busCfgFrameShortName))
                 sendMessageDelegate(MessageIDList.MsgU1621, MessagePriority.Low, this, busCfgFrameShortName);
-              foreach (var port in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame))
-              {
-                invalidHilPorts.Add(port);
-              }
-
-              return true;
             }
-          }
-          else
-          {
-            if (frameContentTypeNew.Equals(EFrameContentType.PureNM) ||
-                frameContentTypeNew.Equals(EFrameContentType.PureData))
-            {
-              foreach (var port in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame))
-              {
-                busCfgAbstractPortIfc.Data.SLBlockGeneration.SetValue(port, false);
-                busCfgAbstractPortIfc.Data.SLBlockGeneration.SetSettable(port, false);
-              }
-
-              if (busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame).Any(
-                el => !busCfgAbstractPortIfc.Data.ECUId.GetValue(el).Equals(xcpMasterNodeId)))
-              {
-                if (reportedDeletedFrames.Add(busCfgFrameShortName))
-                  sendMessageDelegate(MessageIDList.MsgU1621, MessagePriority.Low, this, busCfgFrameShortName);
-              }
-              else
-              { 
-                return true;
-              }
-
-              foreach (var port in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame))
-              {
-                if (!busCfgAbstractPortIfc.Data.ECUId.GetValue(port).Equals(xcpMasterNodeId))
-                {
-                  invalidHilPorts.Add(port);
-                }
-              }
-
+            else
+            { 
               return true;
             }
 
             foreach (var port in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame))
             {
-              busCfgAbstractPortIfc.Data.SLBlockGeneration.SetSettable(port, true);
+              if (!busCfgAbstractPortIfc.Data.ECUId.GetValue(port).Equals(xcpMasterNodeId))
+              {
+                invalidHilPorts.Add(port);
+              }
             }
+
+            return true;
+          }
+
+          foreach (var port in busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrame))
+          {
+            busCfgAbstractPortIfc.Data.SLBlockGeneration.SetSettable(port, true);
           }
         }
       }

@@ -23,8 +23,6 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
         internal void PerformUpdate() //SWS_IUM/FlexRay/2_0_1_1: b005_1
         {
             IBusCfgInPort busCfgInPort = this.busCfgEntities.InPort;
-            IKMatrixSignal kMatrixSignalNew = this.kMatrixEntitiesNew.Signal;
-            IKMatrixSignal kMatrixSignalOld = this.kMatrixEntitiesOld.Signal;
             IBusCfgSignal busCfgSignal = this.busCfgEntities.Signal;
             IBusCfgSignalInstance busCfgSignalInstance = this.busCfgEntities.SignalInstance;
             IBusCfgOutPort busCfgOutPort = this.busCfgEntities.OutPort;
