@@ -12,10 +12,7 @@ using TorneTec.Hbc.Data;
 
 namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
 {
-    using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
     using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
-    using torneTec.FlexRayMM.MessageManager.Interfaces;
-    using System.Collections.Generic;
 
     internal partial class PostUpdateSupporter : AbstractUpdateSupporter
     {
@@ -63,14 +60,14 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
                             shortNameAccKMatrixNew.GetValue(parentKMatrixFrameElement));
                     }
 
-                    foreach (string kmatrixSignalInstancePendingForReassignment in kmatrixSignalInstancesPendingForReassignment[signalInstanceIdKmatrix])
+                    foreach (string kmatrixOutPortId in kmatrixSignalInstancesPendingForReassignment[signalInstanceIdKmatrix])
                     {
-                        IObjectBase tmpOutPortNewFiboxModel = kMatrixEntitiesNew.OutPort.TryToGetEntity(kmatrixSignalInstancePendingForReassignment);
-                        if (tmpOutPortNewFiboxModel != null)
+                        IObjectBase kmatrixOutPort = kMatrixEntitiesNew.OutPort.TryToGetEntity(kmatrixOutPortId);
+                        if (kmatrixOutPort != null)
                         {
-                            if (kmatrixOutPortIfc.Relations.IsParentOfKMatrixSignalInstance.Children(tmpOutPortNewFiboxModel).Contains(signalInstanceKMatrix))
+                            if (kmatrixOutPortIfc.Relations.IsParentOfKMatrixSignalInstance.Children(kmatrixOutPort).Contains(signalInstanceKMatrix))
                             {
-                                configurationSupporterExtended.AssignSignalToSimulation(ecuUIDNew, signalInstanceIdKmatrix, kmatrixSignalInstancePendingForReassignment);
+                                configurationSupporterExtended.AssignSignalToSimulation(ecuUIDNew, signalInstanceIdKmatrix, kmatrixOutPortId);
                             }
                         }
                     }
@@ -96,7 +93,6 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
                 IBusCfgFrame busCfgFrameIfc = busCfgEntities.Frame;
                 foreach (IObjectBase busCfgFrameTopNode in busCfgFrameIfc.TopNodes)
                 {
-                    string TMD_ID = busCfgFrameIfc.Data.ECUFrameId.GetValue(busCfgFrameTopNode);
                     configurationSupporterExtended.UpdateTransmissionMode(busCfgFrameTopNode);
                 }
             }
@@ -120,18 +116,18 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
             foreach (var busCfgFrameElement in busCfgFrameElements)
             {
                 IEnumerable<IObjectBase> connectedPortsOnFrameLevel = busCfgFrameIfc.Relations.IsChildOfBusCfgAbstractPort.Children(busCfgFrameElement);
-                var array = connectedPortsOnFrameLevel.Where(el => !busCfgEntities.AbstractPort.Relations.IsParentOfBusCfgSignalInstance.Children(el).Any()).ToList();
-                foreach (IObjectBase portElement in array)
+                var portsWithoutSignalInstances = connectedPortsOnFrameLevel.Where(el => !busCfgEntities.AbstractPort.Relations.IsParentOfBusCfgSignalInstance.Children(el).Any()).ToList();
+                foreach (IObjectBase portElement in portsWithoutSignalInstances)
                 {
                     busCfgEntities.AbstractPort.Delete(portElement);
 
                 }
 
-                var connectedPortsOnLpduLevel = busCfgFrameIfc.Relations.IsChildOfBusCfgLPDU.Children(busCfgFrameElement);
-                IEnumerable<IObjectBase> lpduPorts = connectedPortsOnLpduLevel.Where(el => !busCfgLpduIfc.Relations.IsChildOfBusCfgAbstractPort.Children(el).Any());
-                foreach (IObjectBase lpduPort in lpduPorts)
+                var lpdusOfFrame = busCfgFrameIfc.Relations.IsChildOfBusCfgLPDU.Children(busCfgFrameElement);
+                IEnumerable<IObjectBase> lpdusWithoutPorts = lpdusOfFrame.Where(el => !busCfgLpduIfc.Relations.IsChildOfBusCfgAbstractPort.Children(el).Any());
+                foreach (IObjectBase lpdu in lpdusWithoutPorts)
                 {
-                    busCfgLpduIfc.Relations.IsChildOfBusCfgAbstractPort.Add(connectedPortsOnFrameLevel, lpduPort);
+                    busCfgLpduIfc.Relations.IsChildOfBusCfgAbstractPort.Add(connectedPortsOnFrameLevel, lpdu);
                 }
             }
         }
@@ -139,7 +135,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
         private void AddMissingTxSignalInstancesToTasks()
         {
             IBusCfgCommunicationTask busCfgTaskIfc = busCfgEntities.CommunicationTask;
-            IBusCfgOutPort boundOutPort = busCfgEntities.OutPort;
+            IBusCfgOutPort busCfgOutPortIfc = busCfgEntities.OutPort;
             foreach (var busCfgTaskElement in busCfgTaskIfc.TopNodes)
             {
                 var assignedOutports = busCfgTaskIfc.Relations.IsParentOfBusCfgOutPort.Children(busCfgTaskElement);                
@@ -160,9 +156,9 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
                             if (!assignedOutports.Contains(outPort))
                             {
                                 IObjectBase sigInst = null;
-                                if (boundOutPort.Relations.IsParentOfBusCfgSignalInstance.Children(outPort).Any())
+                                if (busCfgOutPortIfc.Relations.IsParentOfBusCfgSignalInstance.Children(outPort).Any())
                                 {
-                                    sigInst = boundOutPort.Relations.IsParentOfBusCfgSignalInstance.Children(outPort).First();
+                                    sigInst = busCfgOutPortIfc.Relations.IsParentOfBusCfgSignalInstance.Children(outPort).First();
                                 }
                                 if (sigInst != null)
                                 {
@@ -421,19 +417,19 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
             foreach (IObjectBase busCfgFrameElement in busCfgFrameIfc.TopNodes)
             {
                 bool isKeyPayload = busCfgFrameIfc.Data.FlexRayKeyFrameType[busCfgFrameElement].Value != EFlexRayKeySlotType.KEY_PAYLOAD_0;
-                bool hasSLswInitSetting = busCfgFrameIfc.Data.InitSLModelStartHWEnable.IsSettable(busCfgFrameElement);
-                bool slswInitValue = true;
-                if (hasSLswInitSetting)
+                bool hasHwInitSetting = busCfgFrameIfc.Data.InitSLModelStartHWEnable.IsSettable(busCfgFrameElement);
+                bool hwInitValue = true;
+                if (hasHwInitSetting)
                 {
                     bool? value = busCfgFrameIfc.Data.InitSLModelStartHWEnable[busCfgFrameElement];
-                    slswInitValue = value.Value; //on is the default
+                    hwInitValue = value.Value; //on is the default
                 }                
-                bool hashlSwInitSetting = busCfgFrameIfc.Data.InitSLModelStartSWEnable.IsSettable(busCfgFrameElement);
-                bool hwInitValue = true;
-                if (hashlSwInitSetting)
+                bool hasSwInitSetting = busCfgFrameIfc.Data.InitSLModelStartSWEnable.IsSettable(busCfgFrameElement);
+                bool swInitValue = true;
+                if (hasSwInitSetting)
                 {
                     bool? value = busCfgFrameIfc.Data.InitSLModelStartSWEnable[busCfgFrameElement];
-                    hwInitValue = value.Value;
+                    swInitValue = value.Value;
                 }
                
                 
@@ -455,8 +451,8 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
                 {
                     busCfgFrameIfc.Data.InitSLModelStartHWEnable.SetSettable(busCfgFrameElement, !isKeyPayload); //true iff not-key
                     busCfgFrameIfc.Data.InitSLModelStartSWEnable.SetSettable(busCfgFrameElement, true); // always settable, independent of key
-                    busCfgFrameIfc.Data.InitSLModelStartHWEnable[busCfgFrameElement] = slswInitValue;
-                    busCfgFrameIfc.Data.InitSLModelStartSWEnable[busCfgFrameElement] = hwInitValue;
+                    busCfgFrameIfc.Data.InitSLModelStartHWEnable[busCfgFrameElement] = hwInitValue;
+                    busCfgFrameIfc.Data.InitSLModelStartSWEnable[busCfgFrameElement] = swInitValue;
                 }
                 else
                 {
@@ -494,11 +490,11 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
         private void UpdateNamedElementProperties()
         {
             IBusCfgAbstractNamedElementData namedElementStructuralData = busCfgEntities.AbstractNamedElement.Data;
-            IKMatrixAbstractNamedElementData kmatrixKmatrixNamedDataIfc = kMatrixEntitiesNew.AbstractNamedElement.Data;            
+            IKMatrixAbstractNamedElementData kmatrixNamedDataIfc = kMatrixEntitiesNew.AbstractNamedElement.Data;            
 
             IKMatrixData kmatrixData = configurationManager.GetKMatrixData();            
-            var array = new IBusEntity[] {busCfgEntities.Cluster, busCfgEntities.Channel, busCfgEntities.Frame, busCfgEntities.Signal, busCfgEntities.LPDU};
-            foreach (IBusEntity busEntityIfc in array)
+            var busEntityIfcs = new IBusEntity[] {busCfgEntities.Cluster, busCfgEntities.Channel, busCfgEntities.Frame, busCfgEntities.Signal, busCfgEntities.LPDU};
+            foreach (IBusEntity busEntityIfc in busEntityIfcs)
             {
                 foreach (IObjectBase busCfgElement in busEntityIfc.TopNodes)
                 {
@@ -506,17 +502,17 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal
 
                     if (kmatrixReferencedElement != null)
                     {                                              
-                        string shortName = kmatrixKmatrixNamedDataIfc.ShortName[kmatrixReferencedElement];
+                        string shortName = kmatrixNamedDataIfc.ShortName[kmatrixReferencedElement];
                         if (shortName != null)
                         {
                             namedElementStructuralData.ShortName[busCfgElement] = shortName;
                         }
                         if (busCfgEntities.AbstractNamedElement.CanHandleEntity(busCfgElement))
                         {                          
-                            namedElementStructuralData.DescriptionDe[busCfgElement] = kmatrixKmatrixNamedDataIfc.DescriptionDe[kmatrixReferencedElement];
-                            namedElementStructuralData.DescriptionEn[busCfgElement] = kmatrixKmatrixNamedDataIfc.DescriptionEn[kmatrixReferencedElement];
-                            namedElementStructuralData.LongNameDe[busCfgElement] = kmatrixKmatrixNamedDataIfc.LongNameDe[kmatrixReferencedElement];
-                            namedElementStructuralData.LongNameEn[busCfgElement] = kmatrixKmatrixNamedDataIfc.LongNameEn[kmatrixReferencedElement];
+                            namedElementStructuralData.DescriptionDe[busCfgElement] = kmatrixNamedDataIfc.DescriptionDe[kmatrixReferencedElement];
+                            namedElementStructuralData.DescriptionEn[busCfgElement] = kmatrixNamedDataIfc.DescriptionEn[kmatrixReferencedElement];
+                            namedElementStructuralData.LongNameDe[busCfgElement] = kmatrixNamedDataIfc.LongNameDe[kmatrixReferencedElement];
+                            namedElementStructuralData.LongNameEn[busCfgElement] = kmatrixNamedDataIfc.LongNameEn[kmatrixReferencedElement];
                         }
                     }
                 }
