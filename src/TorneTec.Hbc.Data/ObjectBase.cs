@@ -94,7 +94,7 @@ namespace TorneTec.Hbc.Data
         internal IList<ObjectBase> Linked(string key)
         {
             List<ObjectBase> list;
-            return this.links.TryGetValue(key, out list) ? list : (IList<ObjectBase>)new ObjectBase[0];
+            return this.links.TryGetValue(key, out list) ? list : new ObjectBase[0];
         }
 
         /// <summary>

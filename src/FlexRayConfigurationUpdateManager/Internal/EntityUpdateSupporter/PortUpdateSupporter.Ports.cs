@@ -63,7 +63,7 @@ namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUp
                                                IObjectBase kMatrixLpdu, IObjectBase ecu, IEnumerable<string> channels)
         {
             IAbstractBusEntity kMatrixPortsOfSameType = busCfgEntities.OutPort.CanHandleEntity(hilPort)
-                ? (IAbstractBusEntity)kMatrixEntitiesNew.OutPort
+                ? kMatrixEntitiesNew.OutPort
                 : kMatrixEntitiesNew.InPort;
             var portRelations = kMatrixEntitiesNew.AbstractPort.Relations;
             var channelName = kMatrixEntitiesNew.Channel.Data.FlexRayChannelName;
