@@ -7,7 +7,6 @@ using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 
-// ReSharper disable once CheckNamespace
 namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUpdateSupporter
 {
     internal class CommonUpdateSupporter : AbstractUpdateSupporter

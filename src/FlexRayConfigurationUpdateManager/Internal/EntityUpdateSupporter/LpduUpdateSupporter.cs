@@ -4,7 +4,6 @@ using System.Text;
 using TorneTec.Hbc.Data;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
-using IKMatrixFrame = torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel.IKMatrixFrame;
 
 namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUpdateSupporter {
     internal class LpduUpdateSupporter : AbstractUpdateSupporter {

@@ -3,7 +3,6 @@ using torneTec.FlexRayMM.FlexRayConfigurationManager.Interfaces;
 using torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUpdateSupporter;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 
-// ReSharper disable once CheckNamespace
 namespace torneTec.FlexRayMM.FlexRayConfigurationUpdateManager.Internal.EntityUpdateSupporter {
     internal class UpdateSupporterParameterObject {
         internal CommonUpdateSupporter CommonUpdateSupporter { get; set; }
